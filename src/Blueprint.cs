@@ -399,7 +399,7 @@ namespace CustomStorage
                 if (bp.Built[i]) continue;
                 Visuals.Look look;
                 if (Builder.TargetBp == bp && Builder.TargetPart == i)
-                    look = Builder.TargetCanBuild ? Visuals.Look.ReadyTarget : Visuals.Look.NoMaterials;
+                    look = Builder.TargetCanBuild ? Visuals.Look.Target : Visuals.Look.Blocked;
                 else
                     look = bp.Buildable(i) ? Visuals.Look.Ready : Visuals.Look.Locked;
                 Visuals.SetLook(bp.Renderers[i], look);

@@ -124,7 +124,7 @@ namespace CustomStorage
             if (r == null || r.Design == null) return "";
             Design d = r.Design;
             string text = $"{d.Cols} wide x {d.Rows} high x {d.Depth} deep, {ChestName(r)}, facing {d.Facing}";
-            if (d.Pattern != RackPattern.Grid) text += $" ({d.Pattern} sideways)";
+            if (d.Pattern != FacingPattern.AllSame) text += $" ({d.Pattern} sideways)";
             text += $", frame: {d.Frame}";
             if (r.Size.x > 0f) text += $" ({r.Size.x:0.#} x {r.Size.y:0.#} x {r.Size.z:0.#} m)";
             return text;

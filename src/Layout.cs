@@ -176,7 +176,7 @@ namespace CustomStorage {
       var cols = Mathf.Clamp(d.Cols, 1, 12);
       var rows = Mathf.Clamp(d.Rows, 1, 8);
       var deep = Mathf.Clamp(d.Depth, 1, 4);
-      var gap = Mathf.Max(0f, d.SideGap), gapZ = Mathf.Max(0f, d.TopGap), gapX = Mathf.Max(0f, d.DepthGap);
+      float gap = Mathf.Max(0f, d.SideGap), gapZ = Mathf.Max(0f, d.TopGap), gapX = Mathf.Max(0f, d.DepthGap);
       var name = Visuals.PrefabName(chest);
       r.ChestCount = cols * rows * deep;
 
