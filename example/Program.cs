@@ -61,7 +61,10 @@ void Act(string action, string rest)
             Engine.Frame();
             break;
         case "frames": Engine.Frames((int)xyz[0]); break;
-        case "screen": foreach (string text in Engine.Screen) System.Console.WriteLine("| " + text.Replace("\n", "\n| ")); break;
+        case "screen":
+            foreach (string text in Engine.Screen) System.Console.WriteLine("| " + text.Replace("\n", "\n| "));
+            PrintWorld(player);
+            break;
         default: System.Console.WriteLine($"? unknown action: {action}"); break;
     }
 }
@@ -121,6 +124,19 @@ static void Store(Player player, string rest)
     item.m_stack = amount;
     if (amount > 0 && chest.GetInventory().AddItem(item)) player.GetInventory().RemoveItem(item.m_shared.m_name, amount);
     System.Console.WriteLine($"Stored {amount} {Localization.instance.Localize(item.m_shared.m_name)} in the {Localization.instance.Localize(chest.m_name)}");
+}
+
+// What the world draws besides the screen: the placement ghost and the holograms (ghost layer) around it.
+static void PrintWorld(Player player)
+{
+    GameObject ghost = player.m_placementGhost;
+    if (ghost != null && ghost.activeInHierarchy) System.Console.WriteLine($"World: placing at {ghost.transform.position}");
+    int holograms = UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Count(r => r.enabled
+        && r.gameObject.layer == LayerMask.NameToLayer("ghost") && (ghost == null || r.GetComponentInParent<Piece>()?.gameObject != ghost));
+    System.Console.WriteLine($"World: {holograms} hologram parts drawn");
+    foreach (Container chest in UnityEngine.Object.FindObjectsOfType<Container>().Where(c => c.m_nview.IsValid() && c.GetInventory().NrOfItems() > 0))
+        System.Console.WriteLine($"World: {Localization.instance.Localize(chest.m_name)} at {chest.transform.position} holds "
+            + string.Join(", ", chest.GetInventory().GetAllItems().Select(i => $"{Localization.instance.Localize(i.m_shared.m_name)} {i.m_stack}")));
 }
 
 void PrintMessages()
