@@ -57,6 +57,8 @@ internal static class Host
 
     internal static void Frames(int n) => Engine.Frames(n);
 
+    internal static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"{expected} != {actual}");
+
     /// <summary>Hammer out with this piece chosen (its prefab's name), the piece list read anew.</summary>
     internal static void Select(string prefab)
     {

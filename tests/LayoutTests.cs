@@ -22,7 +22,7 @@ public class LayoutTests
         Assert.Equal(new Vector3(-3f, 0f, 0.5f), wood.Snaps[0]);
         Assert.Equal("Bottom front-left corner", wood.SnapNames[0]);
         Assert.Equal("Top back-right corner", wood.SnapNames[7]);
-        Assert.True((wood.Snaps[7] - new Vector3(3f, 4f, -0.5f)).magnitude < 1e-4f);
+        Host.Near(new Vector3(3f, 4f, -0.5f), wood.Snaps[7]);
         var costs = Layout.Costs(wood.Parts);
         Assert.Equal((120, 24, 40), (costs["$item_finewood"], costs["$item_iron"], costs["$item_wood"]));
         // poles come first, the floor on them next, the chests on the floor after that
