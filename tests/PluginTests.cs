@@ -36,6 +36,13 @@ public class PluginTests
         Host.Start();
         Assert.Contains(BlueprintPiece.Template, Layout.HammerTable().m_pieces);
         Assert.True(Host.Me.m_buildPieces.GetPieceIndex(BlueprintPiece.TemplatePiece, out _, out _));
+        Layout.HammerTable().m_pieces.Remove(BlueprintPiece.Template);
+        ObjectDB.instance.CopyOtherDB(ObjectDB.instance);
+        Assert.Contains(BlueprintPiece.Template, Layout.HammerTable().m_pieces);
+        Layout.HammerTable().m_pieces.Remove(BlueprintPiece.Template);
+        Host.Me.m_knownRecipes.Clear();
+        Host.Me.UpdateAvailablePiecesList();
+        Assert.True(Host.Me.m_buildPieces.GetPieceIndex(BlueprintPiece.TemplatePiece, out _, out _));
         Blueprint bp = Host.Lay(0f, 4f);
         Assert.NotNull(bp.Root);
 

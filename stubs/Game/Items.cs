@@ -113,7 +113,7 @@ public class ObjectDB : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CopyOtherDB(ObjectDB other) => m_items = new List<GameObject>(other.m_items);
+    public void CopyOtherDB(ObjectDB other) => m_items = other.m_items.ToList();
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
 }
