@@ -84,9 +84,9 @@ namespace UnityEngine
             Input.s_held.ExceptWith(Input.s_up);
             foreach (KeyCode k in Input.s_down.Where(Once.Remove).ToList()) _nextUp.Add(k);
 
-            foreach (MonoBehaviour b in Live()) if (!b.m_destroyed && b.enabled && b.gameObject.activeInHierarchy) Call(b, "Update");
+            Send("Update");
             GUI.BeginPass();
-            foreach (MonoBehaviour b in Live()) if (!b.m_destroyed && b.enabled && b.gameObject.activeInHierarchy) Call(b, "OnGUI");
+            Send("OnGUI");
             GUI.EndPass();
 
             foreach (Object o in s_doomed.ToList()) Object.DestroyImmediate(o);
@@ -98,8 +98,12 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) Frame();
         }
 
-        private static List<MonoBehaviour> Live() =>
-            GameObject.s_all.Where(g => g.activeInHierarchy).SelectMany(g => g.m_components.OfType<MonoBehaviour>()).ToList();
+        /// <summary>The message to every live, enabled behaviour of an active object, as they stand when each one's turn comes.</summary>
+        private static void Send(string message)
+        {
+            foreach (MonoBehaviour b in GameObject.s_all.Where(g => g.activeInHierarchy).SelectMany(g => g.m_components.OfType<MonoBehaviour>()).ToList())
+                if (!b.m_destroyed && b.enabled && b.gameObject.activeInHierarchy) Call(b, message);
+        }
 
         /// <summary>Awake, once, on each component of the active part of the tree.</summary>
         internal static void Wake(GameObject root)
