@@ -201,7 +201,7 @@ namespace CustomStorage {
       GameObject floorP = null, poleP = null;
       var style = d.Frame;
       if (style != FrameStyle.None && !FindFrame(style, out floorP, out poleP)) {
-        r.Warning = $"{style} frame pieces not found, building without a frame";
+        r.Warning += (r.Warning != null ? "\n" : "") + $"{style} frame pieces not found, building without a frame";
         style = FrameStyle.None;
       }
 

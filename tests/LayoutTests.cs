@@ -100,7 +100,7 @@ public class LayoutTests
         var pieces = Layout.HammerTable().m_pieces;
         pieces.RemoveAll(go => go.name == "chest_reinforced" || go.name == "wood_pole");
         Layout.Result r = Layout.Generate(Default());
-        Assert.Equal("Wood frame pieces not found, building without a frame", r.Warning);
+        Assert.Equal("Reinforced chest isn't in this game version\nWood frame pieces not found, building without a frame", r.Warning);
         Assert.All(r.Parts, p => Assert.Equal("chest_wood", p.Prefab));
         Design d = Default();
         d.Frame = FrameStyle.Ashwood;
