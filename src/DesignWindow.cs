@@ -4,7 +4,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using GuiStyle = UnityEngine.GUIStyle;
 
 namespace CustomStorage;
 
@@ -22,7 +21,7 @@ internal static class DesignWindow
 
   static bool _dragging;
 
-  static GuiStyle _head, _small, _rich;
+  static GUIStyle _head, _small, _rich;
   const int WindowId = 96799249;
 
   // materials: how many of each item the player already carries (cached for half a second so the designer does not rescan the bag every frame)

@@ -1,13 +1,11 @@
-using BepInEx.Configuration;
 using UnityEngine;
-using GuiStyle = UnityEngine.GUIStyle;
 
 namespace CustomStorage;
 
 /// <summary>The small hint on screen: what the keys do now.</summary>
 internal static class Hint
 {
-  static GuiStyle _style;
+  static GUIStyle _style;
 
   /// <summary>The two keys' names, in Valheim's own words ("Q / E" if they cannot be read).</summary>
   static string SnapKeys()
