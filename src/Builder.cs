@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using HarmonyLib;
@@ -62,9 +63,8 @@ namespace CustomStorage
                     if (bp.Built[i]) continue;
                     GameObject prefab = BlueprintPiece.PrefabFor(bp.Parts[i].Prefab);
                     if (prefab == null) continue;
-                    float dist;
                     if (!RayHitsBox(origin, dir, bp.WorldPos(i), bp.WorldRot(i),
-                            Visuals.GetBounds(prefab), out dist)) continue;
+                            Visuals.GetBounds(prefab), out float dist)) continue;
                     if (dist >= best) continue;
                     // Reach is measured from the eye to the hit point on the box, not from the
                     // camera, so a third-person camera does not extend reach.
@@ -73,10 +73,9 @@ namespace CustomStorage
                 }
             }
             if (target == null) return false;
-            RaycastHit hit;
             // A solid hit clearly in front of the part hides it; the 0.05 margin keeps the surface
             // of the part's own spot or a neighbour it touches from hiding it.
-            if (Physics.Raycast(origin, dir, out hit, best, p.m_placeRayMask) && hit.distance < best - 0.05f)
+            if (Physics.Raycast(origin, dir, out RaycastHit hit, best, p.m_placeRayMask) && hit.distance < best - 0.05f)
             { target = null; part = -1; return false; }
             return true;
         }
@@ -137,7 +136,7 @@ namespace CustomStorage
 
         internal static int Have(Player p, string itemName)
         {
-            int n = ((Humanoid)p).GetInventory().CountItems(itemName);
+            int n = p.GetInventory().CountItems(itemName);
             if (Plugin.UseNearbyChests.Value)
                 n += Storage.Count(itemName, p.transform.position, Plugin.StorageRange.Value);
             return n;
@@ -211,7 +210,7 @@ namespace CustomStorage
                     if (r.m_resItem != null && r.m_amount > 0
                      && Have(p, r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)
                         return Result.NoMaterials;
-                Inventory inv = ((Humanoid)p).GetInventory();
+                Inventory inv = p.GetInventory();
                 foreach (Piece.Requirement r in piece.m_resources)
                 {
                     if (r.m_resItem == null || r.m_amount <= 0) continue;
@@ -236,11 +235,11 @@ namespace CustomStorage
             // Old pieces are emptied into the new one before the part is marked built.
             ReplaceOld(p, bp, i, made);
             bp.BuiltHereLast = true;
-            ((Character)p).UseStamina(p.GetBuildStamina());
+            p.UseStamina(p.GetBuildStamina());
             if (tool != null && tool.m_shared.m_useDurability)
                 tool.m_durability -= p.GetPlaceDurability(tool) * Game.m_durabilityRate;
             if (p.m_buildPieces != null && p.m_buildPieces.m_skill != Skills.SkillType.None)
-                ((Character)p).RaiseSkill(p.m_buildPieces.m_skill, 1f);
+                p.RaiseSkill(p.m_buildPieces.m_skill, 1f);
             Game.instance.IncrementPlayerStat(PlayerStatType.Builds, 1f);
 
             // Marked built only after placing succeeded; RecalcTier depends on this flag.
@@ -330,7 +329,7 @@ namespace CustomStorage
             {
                 Result r = BuildOne(p, bp, target, true);
                 if (r != Result.Built && Explain(r) != null)
-                    ((Character)p).Message(MessageHud.MessageType.Center, Explain(r));
+                    p.Message(MessageHud.MessageType.Center, Explain(r));
                 Finish(bp);
                 return;
             }
@@ -357,9 +356,9 @@ namespace CustomStorage
                 }
             }
             if (built > 0)
-                ((Character)p).Message(MessageHud.MessageType.Center, string.Format("Built {0} piece{1}", built, built == 1 ? "" : "s"));
+                p.Message(MessageHud.MessageType.Center, string.Format("Built {0} piece{1}", built, built == 1 ? "" : "s"));
             else if (Explain(last) != null)
-                ((Character)p).Message(MessageHud.MessageType.Center, Explain(last));
+                p.Message(MessageHud.MessageType.Center, Explain(last));
             Finish(bp);
         }
 
@@ -501,11 +500,11 @@ namespace CustomStorage
             // The leading field is the format number; DepthGap is appended last so older strings
             // without it still parse.
             return string.Join(",",
-                "2", Chest.ToString(), Cols.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                Rows.ToString(System.Globalization.CultureInfo.InvariantCulture), Depth.ToString(System.Globalization.CultureInfo.InvariantCulture), Frame.ToString(),
-                Dividers ? "1" : "0", SideGap.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                TopGap.ToString(System.Globalization.CultureInfo.InvariantCulture), Facing.ToString(), Pattern.ToString(),
-                DepthGap.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                "2", Chest.ToString(), Cols.ToString(CultureInfo.InvariantCulture),
+                Rows.ToString(CultureInfo.InvariantCulture), Depth.ToString(CultureInfo.InvariantCulture), Frame.ToString(),
+                Dividers ? "1" : "0", SideGap.ToString(CultureInfo.InvariantCulture),
+                TopGap.ToString(CultureInfo.InvariantCulture), Facing.ToString(), Pattern.ToString(),
+                DepthGap.ToString(CultureInfo.InvariantCulture));
         }
 
         public static Design Parse(string s)
@@ -513,7 +512,7 @@ namespace CustomStorage
             if (string.IsNullOrEmpty(s)) return null;
             try
             {
-                System.Globalization.CultureInfo inv = System.Globalization.CultureInfo.InvariantCulture;
+                CultureInfo inv = CultureInfo.InvariantCulture;
                 // Floats use invariant culture so the comma separator never clashes with a decimal
                 // comma.
                 string[] p = s.Split(new char[]{','});
@@ -521,13 +520,12 @@ namespace CustomStorage
                 if (p.Length < 11 || (p[0] != "1" && p[0] != "2")) return null;
                 return new Design
                 {
-                    Chest = (ChestType)System.Enum.Parse(typeof(ChestType), p[1]),
-                    Cols = int.Parse(p[2], inv), Rows = int.Parse(p[3], inv), Depth = int.Parse(p[4],
-                        inv), Frame = (FrameStyle)System.Enum.Parse(typeof(FrameStyle), p[5]),
-                    Dividers = p[6] == "1", SideGap = float.Parse(p[7],
-                        inv), TopGap = float.Parse(p[8],
-                        inv), Facing = (ChestFacing)System.Enum.Parse(typeof(ChestFacing), p[9]),
-                    Pattern = (FacingPattern)System.Enum.Parse(typeof(FacingPattern), p[10]),
+                    Chest = (ChestType)Enum.Parse(typeof(ChestType), p[1]),
+                    Cols = int.Parse(p[2], inv), Rows = int.Parse(p[3], inv), Depth = int.Parse(p[4], inv),
+                    Frame = (FrameStyle)Enum.Parse(typeof(FrameStyle), p[5]),
+                    Dividers = p[6] == "1", SideGap = float.Parse(p[7], inv), TopGap = float.Parse(p[8], inv),
+                    Facing = (ChestFacing)Enum.Parse(typeof(ChestFacing), p[9]),
+                    Pattern = (FacingPattern)Enum.Parse(typeof(FacingPattern), p[10]),
                     DepthGap = p[0] == "2" && p.Length > 11 ? float.Parse(p[11], inv) : 0.1f
                 };
             }
