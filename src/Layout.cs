@@ -176,7 +176,7 @@ namespace CustomStorage {
       var cols = Mathf.Clamp(d.Cols, 1, 12);
       var rows = Mathf.Clamp(d.Rows, 1, 8);
       var deep = Mathf.Clamp(d.Depth, 1, 4);
-      float gap = Mathf.Max(0f, d.SideGap), gapZ = Mathf.Max(0f, d.TopGap), gapX = Mathf.Max(0f, d.DepthGap);
+      float gap = Mathf.Max(0f, d.SideGap), gapY = Mathf.Max(0f, d.TopGap), gapZ = Mathf.Max(0f, d.DepthGap);
       var name = Visuals.PrefabName(chest);
       r.ChestCount = cols * rows * deep;
 
@@ -209,10 +209,10 @@ namespace CustomStorage {
       var xc = new float[cols];
       var zc = new float[deep];
       var FX = cols * cw + (cols - 1) * gap;
-      var FZ = deep * ch + (deep - 1) * gapX;
+      var FZ = deep * ch + (deep - 1) * gapZ;
       // For cols = 3, cw = 1 and gap = 0.5, FX = 4 and the centers are -1.5, 0 and 1.5.
       for (var c = 0; c < cols; c++) xc[c] = -FX / 2f + cw / 2f + c * (cw + gap);
-      for (var z = 0; z < deep; z++) zc[z] = -FZ / 2f + ch / 2f + z * (ch + gapX);
+      for (var z = 0; z < deep; z++) zc[z] = -FZ / 2f + ch / 2f + z * (ch + gapZ);
 
       void AddChest(float shelfTop, int k, int tier, bool blocking) {
         for (var c = 0; c < cols; c++)
@@ -238,21 +238,21 @@ namespace CustomStorage {
         sx = FX;
         sz = FZ;
         r.Size = new Vector3(FX, rows * baseH, FZ);
-        if (gapZ > 0f) r.Note = "Without a frame the chests stack directly, so spacing above doesn't apply.";
+        if (gapY > 0f) r.Note = "Without a frame the chests stack directly, so spacing above doesn't apply.";
       } else {
-        var frame = Visuals.GetBounds(floorP);
-        var power = Visuals.GetBounds(poleP);
+        var floor = Visuals.GetBounds(floorP);
+        var pole = Visuals.GetBounds(poleP);
         // The tile is the floor's larger side rounded to the nearest half metre and at least 0.5;
         // snap points, when at least three span over 0.4 m each way, override it, since mesh
         // bounds can exceed the grid.
-        var tile = Mathf.Max(0.5f, Mathf.Round(Mathf.Max(frame.size.x, frame.size.z) * 2f) / 2f);
+        var tile = Mathf.Max(0.5f, Mathf.Round(Mathf.Max(floor.size.x, floor.size.z) * 2f) / 2f);
         if (SnapFootprint(floorP, out var fSize, out var fCenter)) {
           tile = Mathf.Max(0.5f, Mathf.Round(Mathf.Max(fSize.x, fSize.y) * 2f) / 2f);
-          frame.center = new Vector3(fCenter.x, frame.center.y, fCenter.y);
+          floor.center = new Vector3(fCenter.x, floor.center.y, fCenter.y);
         }
-        var fh = frame.size.y;
-        var powerH = power.size.y;
-        var pt = Mathf.Max(power.size.x, power.size.z);
+        var fh = floor.size.y;
+        var poleH = pole.size.y;
+        var pt = Mathf.Max(pole.size.x, pole.size.z);
         var floorName = Visuals.PrefabName(floorP);
         var poleName = Visuals.PrefabName(poleP);
 
@@ -309,26 +309,26 @@ namespace CustomStorage {
           xLines.Add(px);
         }
 
-        var spacing = fh + baseH + gapZ;
+        var spacing = fh + baseH + gapY;
         var columnHeight = rows * spacing + fh;
         // Posts stack whole pole lengths, so the frame is rounded up to full tiers and the extra
         // length becomes legs lifting the bottom floor.
-        var tiers = Mathf.Max(1, Mathf.CeilToInt((columnHeight - 0.001f) / powerH));
-        var legs = tiers * powerH - columnHeight;   // leftover post height under the bottom floor
+        var tiers = Mathf.Max(1, Mathf.CeilToInt((columnHeight - 0.001f) / poleH));
+        var legs = tiers * poleH - columnHeight;   // leftover post height under the bottom floor
         r.Legs = legs;
 
         for (var k = 0; k <= rows; k++) {
           var floorTop = legs + k * spacing;
           // The tier is the pole tier the floor rests in, so floors (odd tiers) and chests (even
           // tiers above them) build after the poles (even tiers from 0) that hold them.
-          var t = Mathf.Clamp(Mathf.FloorToInt((floorTop + 0.001f) / powerH), 0, tiers - 1);
+          var t = Mathf.Clamp(Mathf.FloorToInt((floorTop + 0.001f) / poleH), 0, tiers - 1);
           for (var i = 0; i < nx; i++)
             for (var j = 0; j < nz; j++)
               r.Parts.Add(new Part
               {
                 Prefab = floorName,
-                Pos = new Vector3(-FloorX / 2 + (i + 0.5f) * tile - frame.center.x, floorTop - frame.min.y,
-                                  -FloorZ / 2 + (j + 0.5f) * tile - frame.center.z),
+                Pos = new Vector3(-FloorX / 2 + (i + 0.5f) * tile - floor.center.x, floorTop - floor.min.y,
+                                  -FloorZ / 2 + (j + 0.5f) * tile - floor.center.z),
                 Tier = 2 * t + 1, Blocking = true,
               });
           lines.Add(floorTop + fh);
@@ -339,8 +339,8 @@ namespace CustomStorage {
           for (var t = 0; t < tiers; t++)
             r.Parts.Add(new Part
             {
-              Prefab = poleName, Pos = new Vector3(p.x - power.center.x, t * powerH - power.min.y,
-                                                   p.y - power.center.z),
+              Prefab = poleName, Pos = new Vector3(p.x - pole.center.x, t * poleH - pole.min.y,
+                                                   p.y - pole.center.z),
               Tier = 2 * t, Blocking = true,
             });
 
@@ -348,7 +348,7 @@ namespace CustomStorage {
         lines.Insert(0, 0f);
         sx = FloorX;
         sz = FloorZ;
-        r.Size = new Vector3(FloorX, tiers * powerH, FloorZ);
+        r.Size = new Vector3(FloorX, tiers * poleH, FloorZ);
       }
 
       // Bottom and top come first, then the inner levels, so the outer corners head the snap list.
@@ -372,10 +372,10 @@ namespace CustomStorage {
     static bool SnapFootprint(GameObject prefab, out Vector2 size, out Vector2 center) {
       size = center = Vector2.zero;
       var points = new List<Vector3>();
-      var world = prefab.transform.worldToLocalMatrix;
+      var worldToLocal = prefab.transform.worldToLocalMatrix;
       foreach (var transform in prefab.GetComponentsInChildren<Transform>(true))
         if (!ReferenceEquals(transform, prefab.transform) && transform.CompareTag("snappoint"))
-          points.Add(world.MultiplyPoint3x4(transform.position));
+          points.Add(worldToLocal.MultiplyPoint3x4(transform.position));
       // Fewer than three snap points can't give a usable area, so the caller keeps the mesh
       // bounds.
       if (points.Count < 3) return false;
