@@ -19,7 +19,7 @@ namespace CustomStorage
         internal static int       TargetPart = -1;
         internal static bool TargetCanBuild;
         internal static string TargetInfo;
-        /// <summary>The rack the crosshair is on, for manual slot fill.</summary>
+        /// <summary>The rack the crosshair is on, for the hint's upgrade line.</summary>
         internal static RackInfo AimedRack;
 
         static bool HammerOut(Player p)

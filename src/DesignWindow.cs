@@ -37,7 +37,7 @@ internal static class DesignWindow
     return n;
   }
 
-  /// <summary>Open the window. Called by the designer key and by the hammer's Upgrade button.</summary>
+  /// <summary>Open the window. Called by the designer key and by the upgrade key.</summary>
   internal static void Open(RackInfo upgrade)
   {
     _upgrade = upgrade;
@@ -335,16 +335,15 @@ internal static class DesignWindow
       _chests = Enum.GetValues(typeof(ChestType)).Cast<ChestType>()
         .Select(t => new ChestChoice { Type = t, Prefab = Layout.FindChest(t) })
         .Where(x => x.Prefab != null).ToList();
-    var all = _chests;
 
     var per = 2;
-    for (var i = 0; i < all.Count; i += per)
+    for (var i = 0; i < _chests.Count; i += per)
     {
       GUILayout.BeginHorizontal();
-      for (var j = i; j < Mathf.Min(i + per, all.Count); j++)
+      for (var j = i; j < Mathf.Min(i + per, _chests.Count); j++)
       {
-        var t = all[j].Type;
-        var piece = all[j].Prefab.GetComponent<Piece>();
+        var t = _chests[j].Type;
+        var piece = _chests[j].Prefab.GetComponent<Piece>();
         var pressed = Plugin.Chest.Value == t;
         GUI.backgroundColor = pressed ? new(0.35f, 0.55f, 0.85f) : new(0.25f, 0.27f, 0.32f);
         // Leading spaces leave room for the 32 px icon painted over the left side of the button.

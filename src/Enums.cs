@@ -39,7 +39,7 @@ namespace CustomStorage
     }
 
     /// <summary>
-    /// Which side of the chest an upgrade stripe sits on.
+    /// Which side of a rack stays in place when an upgrade changes its width.
     /// </summary>
     internal enum UpgradeAnchor
     {

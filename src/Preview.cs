@@ -111,7 +111,7 @@ namespace CustomStorage
                     go.transform.localScale = mesh.Matrix.lossyScale;
 
                     go.AddComponent<MeshFilter>().sharedMesh = mesh.Mesh;
-                    var r2 = go.AddComponent<MeshRenderer>();
+                    var mr = go.AddComponent<MeshRenderer>();
                     var mats = new Material[mesh.SubMeshes];
                     for (int i = 0; i < mats.Length; i++)
                     {
@@ -120,9 +120,9 @@ namespace CustomStorage
                         var src = mesh.Materials != null && mesh.Materials.Length > 0 ? mesh.Materials[Mathf.Min(i, mesh.Materials.Length - 1)] : null;
                         mats[i] = Visuals.PreviewMaterial(src) ?? Visuals.Get(Visuals.Look.Ghost);
                     }
-                    r2.sharedMaterials = mats;
-                    r2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                    r2.receiveShadows = false;
+                    mr.sharedMaterials = mats;
+                    mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    mr.receiveShadows = false;
                 }
 
                 var b = Layout.Rotate(Visuals.GetBounds(prefab), p.Yaw);
